@@ -1,0 +1,15 @@
+using System.Windows.Forms;
+using Windows.Management.Deployment;
+using Mint;
+using System.Data.Common;
+using Microsoft.Data.Sqlite;
+using System.Text.Json;
+
+namespace Evergreen.Core
+{
+    /// <param name="Title">The title of the notice</param>
+    /// <param name="Text">Body text of the notice</param>
+    /// <param name="Problem">Whether it's a notice or an error</param>
+    /// <param name="Page">Page the notice is meant for</param>
+    public sealed record Notice(string Title, string Text, bool Problem, string Page);
+}
