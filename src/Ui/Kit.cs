@@ -110,14 +110,18 @@ public static class Kit
 
     // ---- text ---------------------------------------------------------------
 
-    public static TextBlock T(string text, double size = 13, Brush? fg = null, bool bold = false, bool wrap = false) => new()
+    /// <summary>
+    /// Italic text is a note, often a whole paragraph, so it wraps too.
+    /// </summary>
+    public static TextBlock T(string text, double size = 13, Brush? fg = null, bool bold = false, bool wrap = false, bool italic = false) => new()
     {
         Text = text,
         FontSize = size,
         Foreground = fg ?? Fg,
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
-        TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
-        TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+        FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
+        TextTrimming = wrap || italic ? TextTrimming.None : TextTrimming.CharacterEllipsis,
+        TextWrapping = wrap || italic ? TextWrapping.Wrap : TextWrapping.NoWrap,
     };
 
     /// <summary>Small muted label that introduces a block of content.</summary>
