@@ -313,7 +313,7 @@ public static partial class Engine
 					// Elevated jobs stay Queued until the helper starts each one, so they can
 					// still be cancelled while the prompt is showing.
 					if (first.ElevatedBatch != null) foreach (var j in group) _handedOver.Add(j);
-					else first.State = JobState.Running;
+					else first.State = JobState.Starting;
 				}
 
 				if (group[0].ElevatedBatch == null) RunOne(group[0]);
