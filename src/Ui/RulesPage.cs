@@ -201,9 +201,9 @@ public sealed class RulesPage : PageBase
     {
         if (_loading) return;
         // The end hour accepts 24 as well as 0 to 23, and it is stored mod 24, so 9 to 24 is saved
-        // as 9 to 0.
+        // as 9 to 0. Both boxes are always parsed (& rather than &&), so both hours are set below.
         var valid = int.TryParse(_from.Text.Trim(), out var from)
-            && int.TryParse(_to.Text.Trim(), out var to)
+            & int.TryParse(_to.Text.Trim(), out var to)
             && from is >= 0 and <= 23 && to is >= 0 and <= 24;
         if (!valid)
         {
