@@ -88,7 +88,7 @@ public sealed class InstalledPage : PageBase
     };
 
     public override void Shown() { _note.Text = ""; Build(); }
-    public override void Refresh(Change what) { if (what == Change.Snap) Build(); }
+    public override void Refresh(Change what) { if (what == Change.List) Build(); }
 
     void Build()
     {
