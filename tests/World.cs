@@ -111,5 +111,6 @@ public abstract class World : IDisposable
         Engine.ClearFinished();
         Environment.SetEnvironmentVariable("EVERGREEN_FAKE_WINGET", null);
         Db?.Dispose();
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
