@@ -121,15 +121,18 @@ public sealed class JobTests : World
         Assert.Empty(Engine.Jobs);
     }
 
+    /// <summary>The viewer and a tool have updates waiting too.</summary>
+    private void ThreeUpdates() => Stub(s =>
+    {
+        Package(s, "Acme.Viewer")["Versions"]!.AsArray().Add("4.0");
+        s["Catalogs"]![0]!["Packages"]!.AsArray().Add(new { Id = "Acme.Tool", Name = "Acme Tool", Versions = new[] { "5.0", "6.0" } });
+        s["Installed"]!.AsArray().Add(new { LocalId = @"ARP\User\X64\Tool", PackageId = "Acme.Tool", Name = "Acme Tool", Version = "5.0" });
+    });
+
     [Fact]
     public void RulesHoldUpdatesBackAndAreTidiedAtEachCheck()
     {
-        Stub(s =>
-        {
-            Package(s, "Acme.Viewer")["Versions"]!.AsArray().Add("4.0");
-            s["Catalogs"]![0]!["Packages"]!.AsArray().Add(new { Id = "Acme.Tool", Name = "Acme Tool", Versions = new[] { "5.0", "6.0" } });
-            s["Installed"]!.AsArray().Add(new { LocalId = @"ARP\User\X64\Tool", PackageId = "Acme.Tool", Name = "Acme Tool", Version = "5.0" });
-        });
+        ThreeUpdates();
         Start();
         Check();
         Assert.Equal(3, Engine.Updates.Count);
@@ -155,12 +158,7 @@ public sealed class JobTests : World
     [Fact]
     public async Task TickQueuesTheChosenUpdatesAutomaticallyInsideTheAllowedHours()
     {
-        Stub(s =>
-        {
-            Package(s, "Acme.Viewer")["Versions"]!.AsArray().Add("4.0");
-            s["Catalogs"]![0]!["Packages"]!.AsArray().Add(new { Id = "Acme.Tool", Name = "Acme Tool", Versions = new[] { "5.0", "6.0" } });
-            s["Installed"]!.AsArray().Add(new { LocalId = @"ARP\User\X64\Tool", PackageId = "Acme.Tool", Name = "Acme Tool", Version = "5.0" });
-        });
+        ThreeUpdates();
         Start();
         Check();
         // The tool's automatic update to 6.0 failed before; the viewer is not chosen.

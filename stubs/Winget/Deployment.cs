@@ -79,25 +79,26 @@ public sealed class PackageCatalogInfo
 
 public sealed class PackageCatalogReference
 {
-    private readonly List<string> _catalogs;
-    private readonly Search _search;
-
     internal PackageCatalogReference(PackageCatalogInfo info, List<string> catalogs, Search search)
     {
         Info = info;
-        _catalogs = catalogs;
-        _search = search;
+        Catalogs = catalogs;
+        Search = search;
     }
 
     public PackageCatalogInfo Info { get; }
+
+    /// <summary>The names of the state file's catalogues that it searches.</summary>
+    internal List<string> Catalogs { get; }
+    internal Search Search { get; }
 
     public IAsyncOperation<ConnectResult> ConnectAsync() => AsyncInfo.Run(_ => Task.FromResult(Connect()));
 
     /// <summary>The local catalogue connects always; others unless one of theirs can't be reached now.</summary>
     public ConnectResult Connect() =>
-        StubState.Load().Catalogs.Any(c => c.Unreachable && _catalogs.Contains(c.Name))
+        StubState.Load().Catalogs.Any(c => c.Unreachable && Catalogs.Contains(c.Name))
             ? new ConnectResult { Status = ConnectResultStatus.CatalogError, ExtendedErrorCode = new COMException("The server name could not be resolved.", unchecked((int)0x80072EE7)) }
-            : new ConnectResult { Status = ConnectResultStatus.Ok, PackageCatalog = new PackageCatalog(Info, _catalogs, _search) };
+            : new ConnectResult { Status = ConnectResultStatus.Ok, PackageCatalog = new PackageCatalog(this) };
 }
 
 public sealed class CreateCompositePackageCatalogOptions
@@ -115,29 +116,23 @@ public sealed class ConnectResult
 
 public sealed class PackageCatalog
 {
-    private readonly List<string> _catalogs;
-    private readonly Search _search;
+    private readonly PackageCatalogReference _reference;
 
-    internal PackageCatalog(PackageCatalogInfo info, List<string> catalogs, Search search)
-    {
-        Info = info;
-        _catalogs = catalogs;
-        _search = search;
-    }
+    internal PackageCatalog(PackageCatalogReference reference) => _reference = reference;
 
-    public PackageCatalogInfo Info { get; }
+    public PackageCatalogInfo Info => _reference.Info;
 
     /// <summary>A single catalogue lists its packages; the local one and a composite list the installed
     /// programs, a composite joining each to its package where one of its catalogues has it.</summary>
     public IAsyncOperation<FindPackagesResult> FindPackagesAsync(FindPackagesOptions options) => AsyncInfo.Run(_ =>
     {
         var state = StubState.Load();
-        var catalogs = state.Catalogs.Where(c => _catalogs.Contains(c.Name)).ToList();
-        var packages = _search == Search.Remote
+        var catalogs = state.Catalogs.Where(c => _reference.Catalogs.Contains(c.Name)).ToList();
+        var packages = _reference.Search == Search.Remote
             ? catalogs.SelectMany(c => c.Packages.Select(p => new CatalogPackage(c, p, state.Installed.FirstOrDefault(i => i.PackageId == p.Id))))
             : state.Installed.Select(i =>
             {
-                var catalog = _search == Search.Local ? null : catalogs.FirstOrDefault(c => c.Packages.Any(p => p.Id == i.PackageId));
+                var catalog = _reference.Search == Search.Local ? null : catalogs.FirstOrDefault(c => c.Packages.Any(p => p.Id == i.PackageId));
                 return new CatalogPackage(catalog, catalog?.Packages.First(p => p.Id == i.PackageId), i);
             });
         var ids = options.Filters.Where(f => f.Field == PackageMatchField.Id).Select(f => f.Value).ToList();
@@ -225,9 +220,9 @@ public sealed class PackageVersionInfo
     public string Version { get; }
     public string Publisher => _installed?.Publisher ?? _package!.Publisher;
 
-    public PackageCatalog PackageCatalog =>
-        new(new PackageCatalogInfo { Name = _catalog?.Name ?? "", Id = _catalog?.Id ?? "", Type = _catalog?.Type ?? "", Argument = _catalog?.Argument ?? "" },
-            _catalog == null ? [] : [_catalog.Name], Search.Remote);
+    public PackageCatalog PackageCatalog => new(new PackageCatalogReference(
+        new PackageCatalogInfo { Name = _catalog?.Name ?? "", Id = _catalog?.Id ?? "", Type = _catalog?.Type ?? "", Argument = _catalog?.Argument ?? "" },
+        _catalog == null ? [] : [_catalog.Name], Search.Remote));
 
     public string GetMetadata(PackageVersionMetadataField field) => field switch
     {
