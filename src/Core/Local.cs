@@ -28,10 +28,7 @@ public static class Local
                 ? Fmt.Unix(date) : 0;
             return new(on, icon, key.GetValue("InstallLocation") as string ?? "");
         }
-        catch (Exception e) when (e is PlatformNotSupportedException or System.Security.SecurityException or IOException or UnauthorizedAccessException)
-        {
-            return new();
-        }
+        catch { return new(); } // not Windows, or an entry this user can't read
     }
 
     /// <summary>The file names of running programs whose executable lies under the app's folder; none
