@@ -59,12 +59,8 @@ public abstract class World : IDisposable
     protected static JsonObject Installed(JsonObject state, string packageId) =>
         state["Installed"]!.AsArray().First(i => (string?)i!["PackageId"] == packageId)!.AsObject();
 
-    protected string InstalledVersion(string packageId)
-    {
-        string version = "";
-        Stub(s => version = (string)Installed(s, packageId)["Version"]!);
-        return version;
-    }
+    protected string InstalledVersion(string packageId) =>
+        (string)Installed(JsonNode.Parse(File.ReadAllText(StateFile))!.AsObject(), packageId)["Version"]!;
 
     protected void Start() => Engine.Start(Db = new Db());
 
