@@ -214,6 +214,42 @@ public sealed class JobTests : World
     }
 
     [Fact]
+    public void DownloadSizesAreLookedUpOnceKeptPerVersionAndTakenFromTheDownload()
+    {
+        // An https installer on this machine where nothing listens.
+        var nobody = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        nobody.Start();
+        Stub(s => Package(s, "Acme.Editor")["InstallerUrl"] = $"https://localhost:{((System.Net.IPEndPoint)nobody.LocalEndpoint).Port}/editor.exe");
+        nobody.Stop();
+        Start();
+        Dictionary<string, long>? Sizes() => Db.GetState<Dictionary<string, long>>("sizes");
+        Engine.LongRunning = true;
+        try
+        {
+            Check("schedule");
+            WaitFor(() => Sizes()?.ContainsKey("Acme.Editor@2.0") == true);
+            Assert.Equal(0, Sizes()!["Acme.Editor@2.0"]);
+            Assert.Null(App("Acme.Editor").Size);
+
+            // The next look-up asks only about the viewer's new update, not the editor again.
+            Stub(s => { Package(s, "Acme.Viewer")["Versions"]!.AsArray().Add("4.0"); Package(s, "Acme.Viewer")["DownloadSize"] = 1024; });
+            Check("schedule");
+            WaitFor(() => Sizes()?.ContainsKey("Acme.Viewer@4.0") == true);
+        }
+        finally { Engine.LongRunning = false; }
+        Assert.Single(File.ReadAllLines(Paths.LogFile), l => l.Contains("Size of Acme.Editor"));
+
+        Db.SetState("sizes", new Dictionary<string, long> { ["Acme.Editor@2.0"] = 4096 });
+        Check();
+        Assert.Equal(4096, App("Acme.Editor").Size);
+
+        var before = Engine.Snap;
+        Engine.Enqueue([App("Acme.Viewer")]);
+        AfterJobs(before);
+        Assert.Equal(1024, Assert.Single(Engine.Jobs).App.Size);
+    }
+
+    [Fact]
     public void AnAppListInstallsWhatThisPCLacks()
     {
         Start();
