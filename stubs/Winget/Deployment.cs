@@ -24,9 +24,7 @@ public sealed class PackageManager
 {
     public string Version => StubState.Load().Version;
 
-    public IReadOnlyList<PackageCatalogReference> GetPackageCatalogs() =>
-        StubState.Load().Catalogs.Select(c => new PackageCatalogReference(
-            new PackageCatalogInfo { Name = c.Name, Id = c.Id, Type = c.Type, Argument = c.Argument, Explicit = c.Explicit }, [c.Name], Search.Remote)).ToList();
+    public IReadOnlyList<PackageCatalogReference> GetPackageCatalogs() => StubState.Load().Catalogs.Select(PackageCatalogReference.Remote).ToList();
 
     public PackageCatalogReference? GetPackageCatalogByName(string name) => GetPackageCatalogs().FirstOrDefault(c => c.Info.Name == name);
 
@@ -85,6 +83,11 @@ public sealed class PackageCatalogReference
         Catalogs = catalogs;
         Search = search;
     }
+
+    /// <summary>One of the state file's catalogues; with none, a blank one that searches nothing.</summary>
+    internal static PackageCatalogReference Remote(StubCatalog? c) => new(
+        new PackageCatalogInfo { Name = c?.Name ?? "", Id = c?.Id ?? "", Type = c?.Type ?? "", Argument = c?.Argument ?? "", Explicit = c?.Explicit ?? false },
+        c == null ? [] : [c.Name], Search.Remote);
 
     public PackageCatalogInfo Info { get; }
 
@@ -220,9 +223,7 @@ public sealed class PackageVersionInfo
     public string Version { get; }
     public string Publisher => _installed?.Publisher ?? _package!.Publisher;
 
-    public PackageCatalog PackageCatalog => new(new PackageCatalogReference(
-        new PackageCatalogInfo { Name = _catalog?.Name ?? "", Id = _catalog?.Id ?? "", Type = _catalog?.Type ?? "", Argument = _catalog?.Argument ?? "" },
-        _catalog == null ? [] : [_catalog.Name], Search.Remote));
+    public PackageCatalog PackageCatalog => new(PackageCatalogReference.Remote(_catalog));
 
     public string GetMetadata(PackageVersionMetadataField field) => field switch
     {
