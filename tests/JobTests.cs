@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Evergreen.Core;
 using Xunit;
 
@@ -52,6 +53,19 @@ public sealed class JobTests : World
         Assert.Contains(notices, n => n.Title == "Acme Editor was updated");
         Assert.Empty(Engine.Updates);
         Assert.Equal("2.0", App("Acme.Editor").Installed);
+
+        // A withdrawn offer: winget installs its default, the version already there, and reports success.
+        Stub(s => Package(s, "Acme.Viewer")["Versions"] = new JsonArray("4.0"));
+        Check();
+        Stub(s => Package(s, "Acme.Viewer")["Versions"] = new JsonArray("3.0"));
+        before = Engine.Snap;
+        Engine.Enqueue([App("Acme.Viewer")]);
+        AfterJobs(before);
+
+        var stale = Engine.Jobs.Single(j => j.App.Id == "Acme.Viewer");
+        Assert.Contains("still shows version 3.0", stale.Message);
+        Assert.Equal(("3.0", true), (stale.App.Installed, stale.App.HasUpdate));
+        Assert.Equal("3.0", Db.History(0, long.MaxValue).Single(h => h.PackageId == "Acme.Viewer").ToVersion);
     }
 
     [Fact]

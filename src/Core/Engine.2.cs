@@ -395,7 +395,7 @@ public static partial class Engine
 			if (r.InstalledAfter == app.Installed && job.Kind == "update" && !app.UnknownVersion)
 				text = "winget reported success, but Windows still shows version " + app.Installed +
 					   ". A restart may be needed for the new version to appear.";
-			else after = r.InstalledAfter;
+			after = r.InstalledAfter;
 		}
 
 		_db!.AddHistory(new HistoryRow
@@ -411,9 +411,9 @@ public static partial class Engine
 
 		if (r.Ok)
 		{
-			// The app is marked current in memory straight away; the refresh check after the queue
-			// ends then confirms it.
-			app.Installed = after; app.HasUpdate = false; app.UnknownVersion = false;
+			// The app is marked current in memory straight away, unless Windows still shows the old
+			// version; the refresh check after the queue ends then confirms it.
+			app.HasUpdate = after == app.Installed && job.Kind == "update" && !app.UnknownVersion; app.Installed = after; app.UnknownVersion = false;
 			job.Message = text == "" ? "Updated to " + after + "." : text;
 			if (job.Kind == "install") job.Message = text == "" ? "Installed." : text;
 		}
