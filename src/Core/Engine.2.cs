@@ -413,7 +413,8 @@ public static partial class Engine
 		{
 			// The app is marked current in memory straight away, unless Windows still shows the old
 			// version; the refresh check after the queue ends then confirms it.
-			app.HasUpdate = after == app.Installed && job.Kind == "update" && !app.UnknownVersion; app.Installed = after; app.UnknownVersion = false;
+			app.HasUpdate = after == app.Installed && job.Kind == "update" && !app.UnknownVersion;
+			app.Installed = after; app.UnknownVersion = false;
 			job.Message = text == "" ? "Updated to " + after + "." : text;
 			if (job.Kind == "install") job.Message = text == "" ? "Installed." : text;
 		}
