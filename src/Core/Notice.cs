@@ -1,10 +1,3 @@
-using System.Windows.Forms;
-using Windows.Management.Deployment;
-using Mint;
-using System.Data.Common;
-using Microsoft.Data.Sqlite;
-using System.Text.Json;
-
 namespace Evergreen.Core
 {
     /// <param name="Title">The title of the notice</param>
