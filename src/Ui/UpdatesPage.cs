@@ -3,18 +3,13 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Evergreen.Core;
+using static Evergreen.Core.JobState;
 
 namespace Evergreen.Ui;
 
 /// <summary>Apps with updates waiting: start them, and see what is happening.</summary>
 public sealed class UpdatesPage : PageBase
 {
-    /// <summary>
-    /// These codes are compared against Job.State, so they must keep the same numbers as the states
-    /// the engine assigns.
-    /// </summary>
-    const int Queued = 0, Starting = 1, Downloading = 2, Installing = 3, Done = 4, Failed = 5;
-
     readonly Stat _waiting = new("Updates waiting");
     readonly Stat _upToDate = new("Apps up to date");
     readonly Stat _checked = new("Last checked");
