@@ -106,7 +106,7 @@ public static class Demo
         // A job whose app is absent from the snapshot is simply skipped. Firefox at 68 MB gives
         // BytesTotal 71303168 and BytesDone 44207964.
         if (snap.Apps.FirstOrDefault(a => a.Id == "Mozilla.Firefox") is { } ff)
-            list.Add(new Job { App = ff, State = 2, Progress = 0.62, BytesTotal = ff.Size ?? 0, BytesDone = (long)((ff.Size ?? 0) * 0.62) });
+            list.Add(new Job { App = ff, State = JobState.Downloading, Progress = 0.62, BytesTotal = ff.Size ?? 0, BytesDone = (long)((ff.Size ?? 0) * 0.62) });
         if (snap.Apps.FirstOrDefault(a => a.Id == "VideoLAN.VLC") is { } vlc)
             list.Add(new Job { App = vlc });
         return list;

@@ -120,7 +120,7 @@ public sealed class UpdatesPage : PageBase
         var store = new Button {Content = "Open App Installer in the Microsoft Store"};
         // If the store link cannot be opened, the same product page is opened in the browser
         // instead.
-        store.Click += (_, __) => { if (!Kit.Open("ms-windows-store://pdp/?productid=9NBLGGH4NNS1")) Kit.Open("https://apps.microsoft.com/detail/9NBLGGH4NNS1"); };
+        store.Click += (_, __) => { if (!Kit.Open(Winget.StoreUri)) Kit.Open(Winget.StoreWeb); };
         var retry = Kit.Ghost("Check again");
         retry.Click += async (_, __) => await Engine.CheckAsync("manual");
 
