@@ -16,7 +16,7 @@ namespace Evergreen;
 
 public partial class App : System.Windows.Application
 {
-	private System.Threading.Mutex _single = null!;
+	private Mutex _single = null!;
 	private MainWindow _window = null!;
 	private int _badge = -1;
 	private readonly DispatcherTimer _clock = new() { Interval = TimeSpan.FromSeconds(30) };
@@ -40,8 +40,8 @@ public partial class App : System.Windows.Application
 
 		// The first instance owns the mutex and listens on the named event; a later launch only
 		// signals it and exits, except a screenshot run, which goes on alongside.
-		_single = new System.Threading.Mutex(true, @"Local\Evergreen.Dashboard", out var first);
-		var show = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, @"Local\Evergreen.Dashboard.Show");
+		_single = new Mutex(true, @"Local\Evergreen.Dashboard", out var first);
+		var show = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Evergreen.Dashboard.Show");
 		var shot = Array.IndexOf(e.Args, "--shot");
 		if (!first && shot < 0) { show.Set(); Shutdown(); return; }
 		if (first)
@@ -257,14 +257,14 @@ public partial class App : System.Windows.Application
 
 	private void Capture(string file)
 	{
-		var content = (System.Windows.FrameworkElement)_window.Content;
+		var content = (FrameworkElement)_window.Content;
 		var dpi = VisualTreeHelper.GetDpi(content);
 		// The size is in device pixels: a 1000-unit-wide page at 150% scaling gives a
 		// 1500-pixel-wide image.
-		var rtb = new RenderTargetBitmap((int)(content.ActualWidth * dpi.DpiScaleX), (int)(content.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, System.Windows.Media.PixelFormats.Pbgra32);
+		var rtb = new RenderTargetBitmap((int)(content.ActualWidth * dpi.DpiScaleX), (int)(content.ActualHeight * dpi.DpiScaleY), dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
 		rtb.Render(content);
 		var png = new PngBitmapEncoder();
-		png.Frames.Add(BitmapFrame.Create((BitmapSource)rtb));
+		png.Frames.Add(BitmapFrame.Create(rtb));
 		using var stream = File.Create(file);
 		png.Save(stream);
 	}

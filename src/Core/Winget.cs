@@ -392,7 +392,7 @@ public static class Winget
                 old.Delete();
             // Every character other than a letter, digit, underscore, dot or hyphen becomes an
             // underscore, so an id such as "A/B" gives the file name "A_B-20240101-120000.log".
-            string safe = System.Text.RegularExpressions.Regex.Replace(app.Id, @"[^\w.\-]", "_");
+            string safe = Regex.Replace(app.Id, @"[^\w.\-]", "_");
             options.LogOutputPath = Path.Combine(Paths.InstallLogDir, $"{safe}-{DateTime.Now:yyyyMMdd-HHmmss}.log");
         }
         catch { /* a log that cannot be written should not stop the update */ }

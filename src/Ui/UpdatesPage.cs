@@ -323,7 +323,7 @@ public sealed class UpdatesPage : PageBase
         // When the installed version is unknown, "Unknown" is shown rather than the raw value.
         version.Inlines.Add(new System.Windows.Documents.Run(app.UnknownVersion ? "Unknown" : app.Installed) {Foreground = Kit.Dim});
         version.Inlines.Add(new System.Windows.Documents.Run("  →  ") {Foreground = Kit.Faint});
-        version.Inlines.Add(new System.Windows.Documents.Run(app.Available) {Foreground = Kit.Fg, FontWeight = System.Windows.FontWeights.SemiBold});
+        version.Inlines.Add(new System.Windows.Documents.Run(app.Available) {Foreground = Kit.Fg, FontWeight = FontWeights.SemiBold});
         Place(row, version, 2);
 
         var source = Kit.T(Kit.SourceName(app.Source), 12.5, Kit.Dim);
@@ -392,7 +392,7 @@ public sealed class UpdatesPage : PageBase
         || (app.Elevation == "" && app.Scope == "System" && app.Source != "msstore");
 
     /// <summary>Warns before an update touches an app that is already running.</summary>
-    async System.Threading.Tasks.Task Start(IReadOnlyList<AppInfo> apps, bool elevated)
+    async Task Start(IReadOnlyList<AppInfo> apps, bool elevated)
     {
         // Updates are never queued while winget is unavailable, even if a button was still
         // enabled.
@@ -405,7 +405,7 @@ public sealed class UpdatesPage : PageBase
         // responsive.
         foreach (var app in apps.Where(a => Engine.ActiveJob(a) is null))
         {
-            var running = await System.Threading.Tasks.Task.Run(() => Local.RunningFrom(app));
+            var running = await Task.Run(() => Local.RunningFrom(app));
             if (running.Count == 0) { chosen.Add(app); continue; }
 
             var choice = Ask.Show(window, $"{app.Name} is running",
