@@ -126,7 +126,7 @@ public static class Winget
 
     // ---- Talking to winget directly through its COM server ------------
 
-    private static List<T> L<T>(IReadOnlyList<T> source)
+    private static List<T> Copy<T>(IReadOnlyList<T> source)
     {
         var list = new List<T>(source.Count);
         for (int i = 0; i < source.Count; i++)
@@ -154,7 +154,7 @@ public static class Winget
     /// <summary>The catalogues worth asking: not those marked explicit,
     /// which winget only searches when they are named.</summary>
     private static List<PackageCatalogReference> Catalogs(PackageManager pm)
-        => L(pm.GetPackageCatalogs()).Where(c => !c.Info.Explicit).ToList();
+        => Copy(pm.GetPackageCatalogs()).Where(c => !c.Info.Explicit).ToList();
 
     private static PackageCatalog? Open(PackageManager pm, IEnumerable<PackageCatalogReference> catalogs)
     {
@@ -220,7 +220,7 @@ public static class Winget
         if (found.Status != FindPackagesResultStatus.Ok)
             throw new InvalidOperationException("winget could not list the installed programs (" + found.Status + ").");
 
-        foreach (var match in L(found.Matches))
+        foreach (var match in Copy(found.Matches))
         {
             try
             {
@@ -357,7 +357,7 @@ public static class Winget
         var found = Wait(catalog.FindPackagesAsync(options), "finding " + app.Name);
         if (found.Status != FindPackagesResultStatus.Ok) return null;
 
-        var with = L(found.Matches).Select(m => m.CatalogPackage).Where(p => p.InstalledVersion != null).ToList();
+        var with = Copy(found.Matches).Select(m => m.CatalogPackage).Where(p => p.InstalledVersion != null).ToList();
         // Prefers the copy whose local id the scan recorded, since one catalogue id can match
         // several installed entries; otherwise any installed match is taken.
         return with.FirstOrDefault(p => p.InstalledVersion!.Id == app.LocalId) ?? with.FirstOrDefault();
@@ -378,7 +378,7 @@ public static class Winget
         {
             // Pins the exact version the scan showed; if it is no longer listed, PackageVersionId
             // stays unset and winget chooses its default.
-            foreach (var v in L(package.AvailableVersions))
+            foreach (var v in Copy(package.AvailableVersions))
                 if (v.Version == app.Available) { options.PackageVersionId = v; break; }
         }
         // Each run writes its own log: the installer's own output is the

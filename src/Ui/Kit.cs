@@ -72,7 +72,7 @@ public static class Kit
             // already hold it repaint.
             if (brush != null) brush.Color = color;
             // Anything that looks the colour up by key gets a frozen copy from the resources.
-            if (Application.Current != null) Application.Current.Resources[key] = B(color);
+            if (Application.Current != null) Application.Current.Resources[key] = Frozen(color);
         }
         // Raised after every brush and resource has its new colour, so handlers read a finished
         // theme.
@@ -101,7 +101,7 @@ public static class Kit
     /// Frozen brushes are cheaper to hand out as resources and can no longer be changed by whoever
     /// looks them up.
     /// </summary>
-    private static SolidColorBrush B(Color c)
+    private static SolidColorBrush Frozen(Color c)
     {
         var b = new SolidColorBrush(c);
         b.Freeze();
