@@ -495,12 +495,10 @@ public sealed class Table : Grid
             // cells empty.
             for (var c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
-                var text = rows[r][c];
-                var size = 12.5;
                 // Colour callback receives data-row and column indices from zero; returning null
                 // falls back to bright for the first column and dim for the rest.
                 var brush = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
-                Add(Kit.T(text, size, brush, wrap: true), r + 1, c, 7, 0);
+                Add(Kit.T(rows[r][c], 12.5, brush, wrap: true), r + 1, c, 7, 0);
             }
         }
     }
