@@ -21,11 +21,6 @@ public sealed class InstalledPage : PageBase
     readonly TextBlock _note = Kit.T("", 12.5, Kit.Good, false, true);
     readonly StackPanel _rows = new();
     readonly System.Windows.Threading.DispatcherTimer _typing = new() { Interval = TimeSpan.FromMilliseconds(220) };
-    /// <summary>
-    /// Records the snapshot timestamp the rows were last built from; -1 means nothing has been
-    /// built yet.
-    /// </summary>
-    long _builtFor = -1;
 
     public InstalledPage()
     {
@@ -93,7 +88,6 @@ public sealed class InstalledPage : PageBase
     void Build()
     {
         var snap = Engine.Snap;
-        _builtFor = snap.Ts;
         string q = _search.Text.Trim();
         // Name and publisher are matched by culture-aware, case-insensitive comparison, the id
         // ordinally, since ids are identifiers rather than words. An empty query matches
