@@ -17,7 +17,7 @@ public static partial class Engine
 		catch (Exception ex) { Log.Write("Engine listener: " + ex.Message); }
 	}
 
-	/// <summary>Called once at startup, after Db and Actions are ready.</summary>
+	/// <summary>Called once at startup, with the database open.</summary>
 	public static void Start(Db db)
 	{
 		_db = db;

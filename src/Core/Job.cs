@@ -14,7 +14,7 @@ public sealed class Job
 {
     public required AppInfo App { get; init; }
 
-    /// <summary>update | uninstall</summary>
+    /// <summary>update | install</summary>
     public string Kind { get; init; } = "update";
 
     /// <summary>
