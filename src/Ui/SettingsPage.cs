@@ -308,7 +308,7 @@ public sealed class SettingsPage : PageBase
         {
             UpdateCheck check = await Store.Client.CheckForUpdateAsync();
             Store.PendingUpdate = check.Update;
-            if (check.Update is { } update)
+            if (check.Update is not null)
             {
                 ShowPendingUpdate();
             }
